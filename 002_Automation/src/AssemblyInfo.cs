@@ -17,3 +17,4 @@ using System.Security.Permissions;
 [assembly: Guid("8b4ef2ed-7297-4ef9-8dbd-f39ceaffc0f3")]
 [assembly: AssemblyVersion("1.0.0.0")]
 [assembly: AssemblyFileVersion("1.0.0.0")]
+[assembly: InternalsVisibleTo("Automation.Tests")]

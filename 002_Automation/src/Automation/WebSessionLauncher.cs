@@ -1381,6 +1381,67 @@ namespace Automation
     }
 
     /// <summary>
+    /// Clicks the resource and watches its session. With useIca 1 the portal hands out an ICA
+    /// file, which is given to the ICA client and watched through its CCM sessions; any other
+    /// value leaves the launch to the browser and watches the session windows.
+    /// </summary>
+    public void ProcessResource(IWebElement rsrcElmnt, string resourceName, string windowTitle, int session, string downloadsPath,
+        int logoffTime, int time, int useIca, bool showDisclaimer, int seconds, bool isClosePortalDisable)
+    {
+        try
+        {
+            DateTime launchStartTime = DateTime.Now;
+            Log.Info(@"Launching " + resourceName, false);
+            try
+            {
+                rsrcElmnt.Click();
+            }
+            catch
+            {
+                IJavaScriptExecutor executor = _webDriver as IJavaScriptExecutor;
+                executor.ExecuteScript("arguments[0].click();", rsrcElmnt);
+            }
+
+            ICAClientClass icaClient = new ICAClientClass();
+
+            if (useIca != 1)
+            {
+                LookForSession(icaClient, resourceName, windowTitle, session, time, showDisclaimer, seconds, launchStartTime, isClosePortalDisable);
+                return;
+            }
+
+            // Only a finished download counts: the browser writes to another name until it is done.
+            string icaFile = null;
+            DateTime icaSrchStrtTm = DateTime.UtcNow;
+            while (icaFile == null && DateTime.UtcNow.Subtract(icaSrchStrtTm).TotalSeconds <= time)
+            {
+                if (Directory.Exists(downloadsPath))
+                    icaFile = Directory.GetFiles(downloadsPath, @"*.ica").FirstOrDefault(f => f.EndsWith(@".ica", StringComparison.OrdinalIgnoreCase));
+                if (icaFile == null)
+                    Thread.Sleep(TimeSpan.FromSeconds(1));
+            }
+
+            if (icaFile == null)
+            {
+                Log.Error(@"No ICA file for " + resourceName + @" was downloaded to " + downloadsPath + @" within " + time + @" seconds.", false);
+                WindowHelper.CheckForICAFileExistence(false);
+                return;
+            }
+
+            Log.Info(@"ICA file downloaded: " + icaFile, false);
+            string publishedServer = File.ReadAllLines(icaFile).Where(l => l.StartsWith(@"Address=")).Select(l => l.Substring(8).Trim()).FirstOrDefault();
+            icaClient.LoadIcaFile(icaFile);
+            icaClient.Connect();
+
+            LookForSession(icaClient, resourceName, windowTitle, session, logoffTime, time, showDisclaimer, seconds, launchStartTime, publishedServer, isClosePortalDisable);
+        }
+        catch (Exception ex)
+        {
+            Log.Error(@"ProcessResource Failed: " + ex.Message, false);
+        }
+    }
+
+    /// <summary>
     /// Reports true only when the page's message box has a non-empty paragraph. That text is logged
     /// as an error, and the callers use it to stop waiting for a session.
     /// </summary>
