@@ -35,7 +35,7 @@ export DISPLAY=:${XVFB_DISPLAY:-99}
 Xvfb "$DISPLAY" -screen 0 1280x1024x24 -nolisten tcp >"$RUN/xvfb.log" 2>&1 &
 XVFB_PID=$!
 # A run ends by killing every ChromeDriver process, so the driver is started again when it ends.
-(while :; do HOME=$USERPROFILE chromedriver --port=9515 >>"$RUN/chromedriver.log" 2>&1 || true; sleep 0.2; done) &
+(while :; do HOME=$USERPROFILE chromedriver --port=9515 >>"$RUN/chromedriver.log" 2>&1 || true; sleep 0.2; done) 2>/dev/null &
 DRIVER_LOOP_PID=$!
 stop() {
     kill "$DRIVER_LOOP_PID" 2>/dev/null || true
