@@ -24,6 +24,7 @@ namespace Automation.Tests
             yield return new object[] { new[] { "-Password", "bm90IHByb3RlY3RlZA==" }, "Decrypting password has Failed." };
             yield return new object[] { new[] { "-TwoFactorAuth", "123456" }, "Decrypting twoFactorAuthentication password has Failed." };
             yield return new object[] { new[] { "-Browser", "Chrome" }, "Invalid Browser: Chrome" };
+            yield return new object[] { new[] { "-Browser", "firefox" }, "Invalid Browser: firefox" };
         }
 
         [Theory]

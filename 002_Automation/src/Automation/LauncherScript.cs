@@ -140,12 +140,12 @@ namespace Automation
                     WindowHelper.ScreenshotPath = screenshotPath;
                     WindowHelper.ScreenshotName = screenshotName;
 
-                    // Only "chrome" builds a launcher. "firefox" passes validation yet leaves
-                    // objChrome null, and any other value, including wrong case, is rejected.
+                    // Only "chrome" builds a launcher; any other value, including "firefox" and
+                    // wrong case, is rejected.
                     if (!string.IsNullOrEmpty(browserType) && browserType.Equals("chrome"))
                         objChrome = new WebSessionLauncher(driverPath, browserType,
                             otherWait, disclaimerKeys);
-                    else if (string.IsNullOrEmpty(browserType) || !browserType.Equals("firefox"))
+                    else
                     {
                         Log.Info("Invalid Browser: " + browserType, false);
                         return false;
