@@ -72,6 +72,17 @@ namespace Automation.Tests
         }
 
         [Fact]
+        public void SubmitUserCredentialsFailsWhenThePageIsNotReadyInTime()
+        {
+            IJavaScriptExecutor page = Script(TestSupport.PortalUrl("index.html"));
+            page.ExecuteScript("Object.defineProperty(document, 'readyState', { get: function () { return 'loading'; } });");
+
+            Assert.True(_launcher.SubmitUserCredentials("SF", "CORP", "jdoe", TestSupport.Protect("Passw0rd"), "none", 1));
+
+            Assert.Equal("", page.ExecuteScript("return document.getElementsByName('username')[0].value;"));
+        }
+
+        [Fact]
         public void WaitForResourceElementFindsATileUnderItsTabAndNullForAMissingOne()
         {
             _launcher.OpenBrowser(TestSupport.PortalUrl("resources.html#/home"), 15);

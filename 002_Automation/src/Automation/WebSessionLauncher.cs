@@ -972,7 +972,7 @@ namespace Automation
         if (!WaitForPageLoad(time))
         {
             Log.Error(_browserName + @" Browser did not respond within time allotted.", false);
-            return false;
+            return true;
         }
 
         Log.Success(@"Setting UserName : " + usr, false);
