@@ -1,4 +1,6 @@
+using System.Globalization;
 using System.IO;
+using System.Threading;
 using Xunit;
 using zenroTia.Common.Utilities;
 
@@ -22,6 +24,25 @@ namespace Automation.Tests
             Assert.EndsWith("]: [SUCCESS] second", lines[1]);
             Assert.EndsWith("]: [WARNING] third", lines[2]);
             Assert.EndsWith("]: [ERROR] fourth", lines[3]);
+        }
+
+        [Fact]
+        public void TheTimeStampIsEnglishAndTheCallersCultureStays()
+        {
+            string path = TestSupport.NewLog();
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Log.Info("first");
+
+                Assert.Equal("de-DE", Thread.CurrentThread.CurrentCulture.Name);
+                Assert.Matches(@"^\[\d{2}/\d{2}/\d{4} \d{2}:\d{2}:\d{2}\.\d{3}\]: \[INFO\] first$", File.ReadAllLines(path)[0]);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]

@@ -100,19 +100,18 @@ namespace zenroTia.Common.Utilities
         /// </param>
         static private void logMessage(String message, LogLevel severity)
         {
-            // Every failure, from the culture change, a bad path or a locked file, is swallowed by
-            // the empty catch, so logging never throws to the caller and a failed write leaves no
-            // trace.
+            // Every failure, from a bad path to a locked file, is swallowed by the empty catch, so
+            // logging never throws to the caller and a failed write leaves no trace.
             try
             {
                 //.NET tries to write time as per installed OS's language style.
                 //That is an issue when OS is set to non-English language and actual progress info shows Local Time.
-                //For consistency and readability we need to set the culture to English.
-                System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("en-US");
+                //For consistency and readability the time stamp is written in English, leaving the caller's culture as it is.
+                System.Globalization.CultureInfo english = new System.Globalization.CultureInfo("en-US");
 
                 // With the "yyy" year specifier the year is still written in full, so the prefix
                 // looks like "[03/07/2024 14:05:09.123]: " in local time.
-                String timeStamp = DateTime.Now.ToString("[MM/dd/yyy HH:mm:ss.fff]: ");
+                String timeStamp = DateTime.Now.ToString("[MM/dd/yyy HH:mm:ss.fff]: ", english);
                 if (severity.Equals(LogLevel.Info2))
                 {
                     timeStamp += "[INFO] " + message;
@@ -136,10 +135,12 @@ namespace zenroTia.Common.Utilities
                 {
                     // The file is opened, appended and closed on every call, so each line reaches
                     // the file straight away and no handle stays open between calls.
-                    StreamWriter sWriter = File.AppendText(_logFile);
-                    sWriter.AutoFlush = true;
-                    sWriter.WriteLine(timeStamp);
-                    sWriter.Close();
+                    using (StreamWriter sWriter = File.AppendText(_logFile))
+                    {
+                        sWriter.AutoFlush = true;
+                        sWriter.WriteLine(timeStamp);
+                        sWriter.Close();
+                    }
                 }
             }
             catch (Exception) { }
