@@ -34,7 +34,7 @@ namespace Automation
         {
             try
              {
-                ServiceController service = new ServiceController(serviceName);
+                using (ServiceController service = new ServiceController(serviceName))
                 if (service != null)
                  {
                     switch (service.Status) {
@@ -142,6 +142,7 @@ namespace Automation
                 }
                 catch {
                 }
+                using (policyKey)
                 if (policyKey != null)
                  {
                     object checkPeriod = policyKey.GetValue(@"AutoUpdateCheckPeriodMinutes");
@@ -185,8 +186,12 @@ namespace Automation
                 if (policyKey == null)
                  {
                     RegistryKey createdKey = Registry.LocalMachine.CreateSubKey(PolicyKeyPath);
+                    createdKey.Close();
                 }
+                else
+                    policyKey.Close();
                 policyKey = Registry.LocalMachine.OpenSubKey(PolicyKeyPath, true);
+                using (policyKey)
                 if (policyKey != null)
                  {
                     // The values are stored as DWORDs: check period 0, checks disabled 1, update
