@@ -1080,11 +1080,10 @@ namespace Automation
                 while (DateTime.Now.Subtract(st).TotalSeconds <=
                     _domainPathTimeOut)
                 {
-                    // The leading // in this XPath is evaluated from the document root, so every
-                    // option on the page is scanned, not only those inside domainDrop. The first
-                    // option whose text equals fqdn (ignoring case) is clicked.
+                    // Only the options inside domainDrop are scanned. The first option whose text
+                    // equals fqdn (ignoring case) is clicked.
                     ReadOnlyCollection<IWebElement> opts =
-                        domainDrop.FindElements(By.XPath(@"//option"));
+                        domainDrop.FindElements(By.XPath(@".//option"));
                     foreach (IWebElement opt in opts)
                     {
                         if (!string.IsNullOrEmpty(opt.Text))
@@ -1346,7 +1345,9 @@ namespace Automation
         {
             // The tile text must equal tileName after both are lowercased; a partial name does not
             // match. A tile that exists but is hidden is treated as not found.
-            IWebElement tileElmnt = _webDriver.FindElement(By.XPath(@"//button//*/div[translate(text(), 'ABCDEFGHIJKLMNOPQRSTUVWXYZ', 'abcdefghijklmnopqrstuvwxyz')='" + tileName.ToLower() + "']"));
+            // A name with an apostrophe is quoted with double quotes instead.
+            string quote = tileName.Contains("'") ? "\"" : "'";
+            IWebElement tileElmnt = _webDriver.FindElement(By.XPath(@"//button//*/div[translate(text(), 'ABCDEFGHIJKLMNOPQRSTUVWXYZ', 'abcdefghijklmnopqrstuvwxyz')=" + quote + tileName.ToLower() + quote + "]"));
 
             if (tileElmnt != null){
                 if (tileElmnt.Displayed)
@@ -1793,6 +1794,7 @@ namespace Automation
             num_of_sess_found = session.GetEnumNameCount(enum_handle);
             if (num_of_sess_found > 0)
                 break;
+            session.CloseEnumHandle(enum_handle);
             
             Log.Info(@"Try #" + retryCount + @": Waiting to find a Session", false);
             Thread.Sleep(new TimeSpan(0, 0, 1));
@@ -2065,14 +2067,15 @@ namespace Automation
             {
                 Log.Error(@"Unable to connect that session launched for " + resourceName, false);
                 WindowHelper.SetProcessEnvironmentVariable(false);
+                LogOffAndDisconnect(session, num_of_sess_found, enum_handle, logoffTime);
             }
         }
     }
 
     /// <summary>
-    /// The counters are only logged. The latency counter is read only when the major version is at
-    /// least 2 and the minor version is above 2; for example, "2.3" qualifies and "2.2" does not. A
-    /// version part that is not a number throws, and then no counters are logged.
+    /// The counters are only logged. The latency counter is read only for versions above 2.2; for
+    /// example, "2.3" and "3.0" qualify and "2.2" does not. A version part that is not a number
+    /// throws, and then no counters are logged.
     /// </summary>
     private void GetSessionCounters(ICAClientClass session)
     {
@@ -2089,7 +2092,7 @@ namespace Automation
                     int ver_minor = parts.Length > 1 ? Convert.ToInt32(parts[1])
                         : 0;
 
-                    if (ver_major >= 2 && ver_minor > 2)
+                    if (ver_major > 2 || (ver_major == 2 && ver_minor > 2))
                     {
                         Log.Info(@"SessionAverageLatency: " + session.GetSessionCounter(ICASessionCounter.SessionAverageLatency), false);
                     }
@@ -2156,6 +2159,8 @@ namespace Automation
                     string logonSesId = session.GetEnumNameByIndex(enum_handle, 0);
                     session.StartMonitoringCCMSession(logonSesId, true);
                     num_of_sess_found = session.GetEnumNameCount(enum_handle);
+                    session.StopMonitoringCCMSession(logonSesId);
+                    session.CloseEnumHandle(enum_handle);
                 }
                 catch { }
                 Log.Info("Number of sessions found after logoff sent " + num_of_sess_found.ToString(), false);
