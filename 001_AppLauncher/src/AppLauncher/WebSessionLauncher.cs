@@ -1205,11 +1205,10 @@ namespace AppLauncher
                     bool domainFound = false;
                     DateTime domainStart = DateTime.Now;
                     // The limit here is the instance timeoutSeconds, not the timeout parameter.
-                    // The XPath "//option" starts at the document root, so it matches every option
-                    // on the page, not just those in the domain list.
+                    // The XPath ".//option" matches only the options in the domain list.
                     while (DateTime.Now.Subtract(domainStart).TotalSeconds <= timeoutSeconds)
                     {
-                        foreach (IWebElement option in domainList.FindElements(By.XPath("//option")))
+                        foreach (IWebElement option in domainList.FindElements(By.XPath(".//option")))
                         {
                             if (!string.IsNullOrEmpty(option.Text))
                             {
@@ -1877,6 +1876,7 @@ namespace AppLauncher
                 sessionCount = client.GetEnumNameCount(enumHandle);
                 if (sessionCount > 0)
                     break;
+                client.CloseEnumHandle(enumHandle);
                 Logger.Info("Try #" + sessionAttempt + ": Waiting to find a Session");
                 Thread.Sleep(new TimeSpan(0, 0, 1));
                 sessionAttempt++;
@@ -2112,12 +2112,12 @@ namespace AppLauncher
                         {
                             string[] versionParts = version.Split(new char[] { '.' });
                             // Only the first two dot-separated parts are read. For example,
-                            // "14.1.2" gives major 14 and minor 1, which skips the latency
-                            // counters because minor must be greater than 2. A part that is not a
+                            // "14.1.2" gives major 14 and minor 1, which reads the latency
+                            // counters because the version is above 2.2. A part that is not a
                             // number throws, and the outer catch then skips all counters.
                             int major = versionParts.Length > 0 ? Convert.ToInt32(versionParts[0]) : 0;
                             int minor = versionParts.Length > 1 ? Convert.ToInt32(versionParts[1]) : 0;
-                            if (major >= 2 && minor > 2)
+                            if (major > 2 || (major == 2 && minor > 2))
                             {
                                 Logger.Info("SessionAverageLatency: " + client.GetSessionCounter(ICASessionCounter.ICASessionCounter_AVG_LATENCY));
                                 Logger.Info("SessionLastLatency: " + client.GetSessionCounter(ICASessionCounter.ICASessionCounter_LAST_RTT));
@@ -2170,6 +2170,7 @@ namespace AppLauncher
                     {
                         enumHandle = client.EnumerateCCMSessions();
                         sessionCount = client.GetEnumNameCount(enumHandle);
+                        client.CloseEnumHandle(enumHandle);
                     }
                     catch { }
                     Logger.Info("Number of sessions found after logoff sent " + sessionCount);

@@ -68,11 +68,11 @@ namespace zenroTia.Common.Utilities
             // throws to the caller and the entry is lost.
             try
             {
-                // Fixing en-US here makes the "/" and ":" separators in the time stamp come out
-                // the same whatever the machine's regional settings; it also changes the culture
-                // of the calling thread for everything it does afterwards.
-                Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("en-US");
-                string text = DateTime.Now.ToString("[MM/dd/yyy HH:mm:ss.fff]: ");
+                // Formatting with en-US makes the "/" and ":" separators in the time stamp come out
+                // the same whatever the machine's regional settings, and leaves the culture of the
+                // calling thread as it is.
+                System.Globalization.CultureInfo english = new System.Globalization.CultureInfo("en-US");
+                string text = DateTime.Now.ToString("[MM/dd/yyy HH:mm:ss.fff]: ", english);
                 if (level.Equals(LogType.INFO))
                     text += "[INFO] " + message;
                 else if (level.Equals(LogType.SUCCESS))
@@ -88,10 +88,12 @@ namespace zenroTia.Common.Utilities
                 {
                     // The file is opened, appended to and closed on every call, so no handle stays
                     // open between entries; the file is created if it does not exist.
-                    StreamWriter sw = File.AppendText(mLogFile);
-                    sw.AutoFlush = true;
-                    sw.WriteLine(text);
-                    sw.Close();
+                    using (StreamWriter sw = File.AppendText(mLogFile))
+                    {
+                        sw.AutoFlush = true;
+                        sw.WriteLine(text);
+                        sw.Close();
+                    }
                 }
             }
             catch (Exception) { }
