@@ -71,7 +71,7 @@ namespace zenroTia.Common.Utilities
                 // Formatting with en-US makes the "/" and ":" separators in the time stamp come out
                 // the same whatever the machine's regional settings, and leaves the culture of the
                 // calling thread as it is.
-                System.Globalization.CultureInfo english = new System.Globalization.CultureInfo("en-US");
+                System.Globalization.CultureInfo english = System.Globalization.CultureInfo.GetCultureInfo("en-US");
                 string text = DateTime.Now.ToString("[MM/dd/yyy HH:mm:ss.fff]: ", english);
                 if (level.Equals(LogType.INFO))
                     text += "[INFO] " + message;

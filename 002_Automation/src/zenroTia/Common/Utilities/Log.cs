@@ -107,7 +107,7 @@ namespace zenroTia.Common.Utilities
                 //.NET tries to write time as per installed OS's language style.
                 //That is an issue when OS is set to non-English language and actual progress info shows Local Time.
                 //For consistency and readability the time stamp is written in English, leaving the caller's culture as it is.
-                System.Globalization.CultureInfo english = new System.Globalization.CultureInfo("en-US");
+                System.Globalization.CultureInfo english = System.Globalization.CultureInfo.GetCultureInfo("en-US");
 
                 // With the "yyy" year specifier the year is still written in full, so the prefix
                 // looks like "[03/07/2024 14:05:09.123]: " in local time.
